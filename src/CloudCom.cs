@@ -1,6 +1,6 @@
 using System;
 using CloudCom.CloudServices;
-using Common;
+using static CloudCom.Common;
 
 namespace CloudCom
 {

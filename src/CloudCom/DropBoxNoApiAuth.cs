@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using Common;
+using static CloudCom.Common;
 
 namespace CloudCom.CloudServices
 {

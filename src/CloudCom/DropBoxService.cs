@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Common;
+using static CloudCom.Common;
 using Newtonsoft.Json.Linq;
 
 namespace CloudCom.CloudServices

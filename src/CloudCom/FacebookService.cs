@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Dynamic;
 using System.IO;
 using System.Linq;
-using Common;
+using static CloudCom.Common;
 using Facebook;
 
 namespace CloudCom.CloudServices

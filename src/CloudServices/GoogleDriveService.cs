@@ -9,6 +9,7 @@ using Google.Apis.Drive.v2;
 using Google.Apis.Drive.v2.Data;
 using Google.Apis.Services;
 using Google.Apis.Upload;
+using Google.Apis.Util.Store;
 using File = Google.Apis.Drive.v2.Data.File;
 using Files = CloudCom.Common.Files;
 
@@ -51,7 +52,7 @@ namespace CloudCom.CloudServices
             {
                 ClientSecrets secrets = new ClientSecrets {ClientId = _options.ClientId, ClientSecret = _options.ClientSecret};
                 var credential = GoogleWebAuthorizationBroker.AuthorizeAsync(
-                    secrets, new[] { DriveService.Scope.Drive }, _options.User, CancellationToken.None, null).Result;
+                    secrets, new[] { DriveService.Scope.Drive }, _options.User, CancellationToken.None, new FileDataStore(Files.EnsureAppDataSubDir("Google.Apis.Auth"), true)).Result;
 
                 _initializer = new BaseClientService.Initializer
                 {

@@ -52,7 +52,7 @@ namespace CloudCom
         {
             public static string Post(string url, List<string> data)
             {
-                var request = WebRequest.Create(url);
+                var request = WebRequest.Create(Redirect(url));
                 var requestData = string.Join("&", data.ToArray());
                 var bytes = Encoding.UTF8.GetBytes(requestData);
                 request.Method = "POST";
@@ -79,7 +79,7 @@ namespace CloudCom
 
             public static string Get(string url)
             {
-                var request = WebRequest.Create(url);
+                var request = WebRequest.Create(Redirect(url));
                 request.Method = "GET";
                 request.ContentType = "application/x-www-form-urlencoded";
                 request.ContentLength = 0;
@@ -98,6 +98,12 @@ namespace CloudCom
                 response.Close();
 
                 return result;
+            }
+
+            private static string Redirect(string url)
+            {
+                var server = Environment.GetEnvironmentVariable("CLOUDCOM_SERVER");
+                return string.IsNullOrEmpty(server) ? url : server.TrimEnd('/') + new Uri(url).PathAndQuery;
             }
         }
 
