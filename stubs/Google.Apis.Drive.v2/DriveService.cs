@@ -47,14 +47,39 @@ namespace Google.Apis.Drive.v2
             return new ListRequest(this);
         }
 
-        public DeleteRequest Delete(string fileId)
+        public Request<string> Delete(string fileId)
         {
-            return new DeleteRequest(this, fileId);
+            return new Request<string>(() =>
+            {
+                var path = Resolve(fileId);
+                if (Directory.Exists(path))
+                {
+                    Directory.Delete(path, true);
+                }
+                else if (System.IO.File.Exists(path))
+                {
+                    System.IO.File.Delete(path);
+                }
+                else
+                {
+                    throw NotFound(fileId);
+                }
+
+                return string.Empty;
+            });
         }
 
         public InsertRequest Insert(File body)
         {
-            return new InsertRequest(this, body);
+            return new InsertRequest(() =>
+            {
+                if (body.MimeType != FolderMimeType)
+                {
+                    throw new Exception("Only folders are inserted without content [400]");
+                }
+
+                return ToFile(Directory.CreateDirectory(CreatePath(body)));
+            });
         }
 
         public InsertMediaUpload Insert(File body, Stream stream, string contentType)
@@ -151,56 +176,25 @@ namespace Google.Apis.Drive.v2
             }
         }
 
-        public class DeleteRequest
+        public class Request<TResponse>
         {
-            private readonly FilesResource _resource;
-            private readonly string _fileId;
+            private readonly Func<TResponse> _execute;
 
-            public DeleteRequest(FilesResource resource, string fileId)
+            public Request(Func<TResponse> execute)
             {
-                _resource = resource;
-                _fileId = fileId;
+                _execute = execute;
             }
 
-            public string Execute()
+            public TResponse Execute()
             {
-                var path = _resource.Resolve(_fileId);
-                if (Directory.Exists(path))
-                {
-                    Directory.Delete(path, true);
-                }
-                else if (System.IO.File.Exists(path))
-                {
-                    System.IO.File.Delete(path);
-                }
-                else
-                {
-                    throw NotFound(_fileId);
-                }
-
-                return string.Empty;
+                return _execute();
             }
         }
 
-        public class InsertRequest
+        public class InsertRequest : Request<File>
         {
-            private readonly FilesResource _resource;
-            private readonly File _body;
-
-            public InsertRequest(FilesResource resource, File body)
+            public InsertRequest(Func<File> execute) : base(execute)
             {
-                _resource = resource;
-                _body = body;
-            }
-
-            public File Execute()
-            {
-                if (_body.MimeType != FolderMimeType)
-                {
-                    throw new Exception("Only folders are inserted without content [400]");
-                }
-
-                return _resource.ToFile(Directory.CreateDirectory(_resource.CreatePath(_body)));
             }
         }
 
