@@ -70,12 +70,14 @@ namespace CloudCom.CloudServices
                     var tokenData = pairs.ToDictionary(c => c.Split('=').First(), c => c.Split('=').Last());
                     if (!tokenData.TryGetValue("request_token", out requestToken) || !tokenData.TryGetValue("request_token_secret", out requestTokenSecret))
                     {
+                        Show.Error("Please request an authentication code first!");
                         return;
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Show.Error(e.Message);
                 return;
             }
 

@@ -98,12 +98,17 @@ namespace CloudCom.CloudServices
 
             FilesResource.ListRequest request = _service.Files.List();
             request.Q = "mimeType " + (_options.WorkOnFolders ? "=" : "!=") + " 'application/vnd.google-apps.folder' and trashed=false and '" + EscapeQueryValue(id) + "' in parents";
-            var all = request.Execute();
-            var files = all.Items.Select(item => item.Title);
-            foreach (var file in files)
+            do
             {
-                Show.ShowItem(file);
-            }
+                var all = request.Execute();
+                var files = all.Items.Select(item => item.Title);
+                foreach (var file in files)
+                {
+                    Show.ShowItem(file);
+                }
+
+                request.PageToken = all.NextPageToken;
+            } while (!string.IsNullOrEmpty(request.PageToken));
         }
 
         public void FileSize()
@@ -191,7 +196,13 @@ namespace CloudCom.CloudServices
                 var contents = System.IO.File.ReadAllBytes(item);
                 var ms = new MemoryStream(contents);
                 FilesResource.InsertMediaUpload request = _service.Files.Insert(body, ms, body.MimeType);
-                request.Upload();
+                var progress = request.Upload();
+                if (progress.Exception != null)
+                {
+                    Show.Error(progress.Exception.Message);
+                    return;
+                }
+
                 File file = request.ResponseBody;
                 Show.ShowItem(file.Title);
             }

@@ -52,6 +52,11 @@ namespace CloudCom.CloudServices
                     System.Diagnostics.Process.Start(url);
                 }
             }
+            else
+            {
+                Show.Error("No valid request token received!");
+                return;
+            }
 
             var tokenResult = new[]
             {
@@ -77,12 +82,14 @@ namespace CloudCom.CloudServices
                     var tokenData = pairs.ToDictionary(c => c.Split('=').First(), c => c.Split('=').Last());
                     if (!tokenData.TryGetValue("request_token", out requestToken) || !tokenData.TryGetValue("request_token_secret", out requestTokenSecret))
                     {
+                        Show.Error("Please request an authentication code first!");
                         return;
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Show.Error(e.Message);
                 return;
             }
 

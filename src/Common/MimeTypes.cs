@@ -9,10 +9,12 @@ namespace CloudCom
         {
             string mimeType = "application/unknown";
             string ext = (Path.GetExtension(fileName) ?? "").ToLower();
-            var regKey = Registry.ClassesRoot.OpenSubKey(ext);
-            if (regKey != null && regKey.GetValue("Content Type") != null)
+            using (var regKey = Registry.ClassesRoot.OpenSubKey(ext))
             {
-                mimeType = regKey.GetValue("Content Type").ToString();
+                if (regKey != null && regKey.GetValue("Content Type") != null)
+                {
+                    mimeType = regKey.GetValue("Content Type").ToString();
+                }
             }
 
             return mimeType;

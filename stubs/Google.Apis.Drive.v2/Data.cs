@@ -21,5 +21,6 @@ namespace Google.Apis.Drive.v2.Data
     public class FileList
     {
         public IList<File> Items { get; set; }
+        public string NextPageToken { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the Google Drive v2 client library, which the package registry does not serve.
 // Only the members that GoogleDriveService calls. The account is the UserId of the UserCredential in
 // the initializer; its files are a real folder tree under ApplicationData/Stubs/GoogleDrive/<user>.
+// A list answers in pages of PageSize items, as the service does.
 // The root's id is "root", any other item's id is its path below the root, starting with "/".
 using System;
 using System.Collections.Generic;
@@ -10,6 +11,7 @@ using System.Text.RegularExpressions;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Drive.v2.Data;
 using Google.Apis.Services;
+using Google.Apis.Upload;
 using File = Google.Apis.Drive.v2.Data.File;
 
 namespace Google.Apis.Drive.v2
@@ -34,6 +36,7 @@ namespace Google.Apis.Drive.v2
     public class FilesResource
     {
         public const string FolderMimeType = "application/vnd.google-apps.folder";
+        public const int PageSize = 100;
         private static readonly Regex Clause = new Regex(@"\G\s*(?:(?<field>mimeType|title)\s*(?<op>!?=)\s*'(?<value>(?:[^'\\]|\\.)*)'|trashed\s*=\s*false|'(?<parent>(?:[^'\\]|\\.)*)'\s+in\s+parents)\s*(?:and\b|$)");
         private readonly string _root;
 
@@ -144,6 +147,8 @@ namespace Google.Apis.Drive.v2
 
             public string Q { get; set; }
 
+            public string PageToken { get; set; }
+
             public FileList Execute()
             {
                 var matches = Clause.Matches(Q ?? string.Empty).Cast<Match>().ToList();
@@ -172,7 +177,13 @@ namespace Google.Apis.Drive.v2
                     }
                 }
 
-                return new FileList { Items = items.ToList() };
+                var start = string.IsNullOrEmpty(PageToken) ? 0 : int.Parse(PageToken);
+                var all = items.ToList();
+                return new FileList
+                {
+                    Items = all.Skip(start).Take(PageSize).ToList(),
+                    NextPageToken = all.Count > start + PageSize ? (start + PageSize).ToString() : null
+                };
             }
         }
 
@@ -213,16 +224,31 @@ namespace Google.Apis.Drive.v2
 
             public File ResponseBody { get; private set; }
 
-            public void Upload()
+            public IUploadProgress Upload()
             {
-                var path = _resource.CreatePath(_body);
-                using (var file = System.IO.File.Create(path))
+                try
                 {
-                    _stream.CopyTo(file);
-                }
+                    var path = _resource.CreatePath(_body);
+                    using (var file = System.IO.File.Create(path))
+                    {
+                        _stream.CopyTo(file);
+                    }
 
-                ResponseBody = _resource.ToFile(new FileInfo(path));
+                    ResponseBody = _resource.ToFile(new FileInfo(path));
+                    return new UploadProgress { Status = UploadStatus.Completed, BytesSent = _stream.Length };
+                }
+                catch (Exception e)
+                {
+                    return new UploadProgress { Status = UploadStatus.Failed, Exception = e };
+                }
             }
+        }
+
+        public class UploadProgress : IUploadProgress
+        {
+            public UploadStatus Status { get; set; }
+            public long BytesSent { get; set; }
+            public Exception Exception { get; set; }
         }
     }
 }

@@ -150,5 +150,14 @@ namespace CloudCom.Tests
             Assert.Contains("\"refresh_token\"", File.ReadAllText(User.AppData("Google.Apis.Auth", "Google.Apis.Auth.OAuth2.Responses.TokenResponse-" + Account)));
             Assert.Equal(new[] { "ERROR Download not yet implemented!" }, Run("Download", "-path", "one.txt", "-target", "copy.txt"));
         }
+
+        [Fact]
+        public void List_ShowsEveryPage()
+        {
+            SignIn();
+            var files = Enumerable.Range(1, 101).Select(number => User.MakeFile("f" + number + ".txt", "")).ToArray();
+            Run("Upload", new[] { "-files" }.Concat(files).ToArray());
+            Assert.Equal(101, Run("List").Length);
+        }
     }
 }
