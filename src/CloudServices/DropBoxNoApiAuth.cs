@@ -23,7 +23,7 @@ namespace CloudCom.CloudServices
             }
             else
             {
-                var jsonString = File.ReadAllText(GetJsonFileName());
+                File.ReadAllText(GetJsonFileName());
                 Show.Yes();
             }
         }

@@ -28,7 +28,7 @@ namespace CloudCom.CloudServices
             }
             else
             {
-                var jsonString = File.ReadAllText(GetTokenFileName());
+                File.ReadAllText(GetTokenFileName());
                 Show.Yes();
             }
         }
@@ -164,11 +164,10 @@ namespace CloudCom.CloudServices
 
         private string GetAutenticationUri()
         {
-            var scope = "publish_actions";
             var parameters = new List<string>
             {
                 $"client_id={_options.ClientId}",
-                $"scope={scope}",
+                "scope=publish_actions",
                 "redirect_uri=https://www.facebook.com/connect/login_success.html",
                 "response_type=code"
             };
