@@ -75,8 +75,8 @@ namespace CloudCom.CloudServices
             {
                 using (var reader = new StreamReader(fileName))
                 {
-                    var jsonString = reader.ReadToEnd();
-                    var pairs = jsonString.Split(new[] { '&' });
+                    var result = reader.ReadToEnd();
+                    var pairs = result.Split(new[] { '&' });
                     var dict = pairs.ToDictionary(c => c.Split(new[] { '=' }).First(), c => c.Split(new[] { '=' }).Last());
                     string accessToken;
                     if (!dict.TryGetValue("access_token", out accessToken))

@@ -252,14 +252,14 @@ namespace CloudCom.CloudServices
             {
                 FilesResource.ListRequest request = _service.Files.List();
                 request.Q = "mimeType='application/vnd.google-apps.folder' and title='" + EscapeQueryValue(folder) + "'and trashed=false and '" + EscapeQueryValue(current) + "' in parents";
-                var test = request.Execute();
-                if (!test.Items.Any())
+                var folders = request.Execute();
+                if (!folders.Items.Any())
                 {
                     current = string.Empty;
                     break;
                 }
 
-                current = test.Items.First().Id;
+                current = folders.Items.First().Id;
             }
 
             return current;
